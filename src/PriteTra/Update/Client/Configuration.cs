@@ -53,7 +53,7 @@ namespace PriteTra.Update.Client
             Hashtable table = new Hashtable(children.Count);
 
             foreach (XmlElement item in children)
-                table.Add(item.Name, item.GetAttribute("value"));
+                table.Add(item.GetAttribute("key"), item.GetAttribute("value"));
 
             string baseDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             _executablesPath = Path.Combine(baseDir, (string) table["ExecutablePath"]);
@@ -116,7 +116,7 @@ namespace PriteTra.Update.Client
         /// <param name="type">Concrete applier type.</param>
         public static IXmlUpdater GetAction(string type)
         {
-            return _providers[type];
+            return _providers.ContainsKey(type) ? _providers[type] : null;
         }
 
         /// <summary>

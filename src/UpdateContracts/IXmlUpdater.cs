@@ -1,0 +1,26 @@
+using System.Xml;
+
+namespace UpdateContracts
+{
+    /// <summary>
+    /// Handler that applies one component of a patch and reverts it.
+    /// </summary>
+    public interface IXmlUpdater
+    {
+        /// <summary>
+        /// Applies the component.
+        /// </summary>
+        /// <param name="updateFolder">Application folder.</param>
+        /// <param name="backupFolder">Cache folder that holds the package.</param>
+        /// <param name="node">Component's element from the patch document.</param>
+        void UpdateNode(string updateFolder, string backupFolder, XmlElement node);
+
+        /// <summary>
+        /// Reverts the component.
+        /// </summary>
+        /// <param name="updateFolder">Application folder.</param>
+        /// <param name="backupFolder">Cache folder that holds the package.</param>
+        /// <param name="node">Component's element from the patch document.</param>
+        void InsertNode(string updateFolder, string backupFolder, XmlElement node);
+    }
+}
