@@ -78,6 +78,7 @@ namespace UpdateLauncher
 				return new Version(reader.ReadLine());
 			} } protected virtual void RunUpdate () {
 			Mutex mutex = null;
+			int held = 0;
 			Exception error;
 			CloseFormHandler closeHandler = null;
 			try {
@@ -98,6 +99,7 @@ namespace UpdateLauncher
 				} else {
 					try {
 						if (!mutex.WaitOne(10, true))WaitForMutex(mutex);
+						held++;
 					} catch (AbandonedMutexException abandoned) {
 						if (abandoned.Mutex != null) abandoned.Mutex.ReleaseMutex();
 					} SetStatusText(ResourceMessages.LocalizedText.ResourceText09());
@@ -124,7 +126,8 @@ namespace UpdateLauncher
 					// mutex. When the mutex cannot be taken within 10 ms, nothing is started and
 					// the form just closes. This means no second instance is launched while one is
 					// running.
-					if (mutex != null && mutex.WaitOne(10, false) && Configuration.GetStagingFolder() != null) {
+					if (mutex != null && mutex.WaitOne(10, false)) held++;
+					if (held > 0 && Configuration.GetStagingFolder() != null) {
 						FileInfo stagingFile = new FileInfo(Configuration.GetStagingFolder());
 						ProcessStartInfo startInfo = new ProcessStartInfo(Configuration.GetStagingFolder());
 						startInfo.ErrorDialog = false;
@@ -139,6 +142,10 @@ namespace UpdateLauncher
 					error = closeError;
 					Trace.WriteLine(string.Format(ResourceMessages.LocalizedText.ResourceText06(), DateTime.Now.ToString(), error.ToString()));
 				}
+				// Every hold taken above is released, so the mutex is not left abandoned when this
+				// thread ends.
+				for (; held > 0; held--) mutex.ReleaseMutex();
+				if (mutex != null) mutex.Close();
 			} } protected virtual void SetProgressMaximum (int maximum) {
 			if (this.InvokeRequired) {
 				IndexHandler handler = new IndexHandler(SetProgressMaximum);
@@ -175,13 +182,13 @@ namespace UpdateLauncher
 				}
 			} catch (Exception ex) {
 				Trace.WriteLine(string.Format(ResourceMessages.LocalizedText.ResourceText06(), DateTime.Now.ToString(), ex.ToString()));
-				MessageBox.Show(this, ResourceMessages.LocalizedText.ResourceText05(), ex.ToString());
+				MessageBox.Show(this, string.Format(ResourceMessages.LocalizedText.ResourceText05(), ex.ToString()), Text);
 			}  } protected void OnCloseClicked (object sender, EventArgs e) {
 			try {
 				this.Close();
 			} catch (Exception ex) {
 				Trace.WriteLine(string.Format(ResourceMessages.LocalizedText.ResourceText06(), DateTime.Now.ToString(), ex.ToString()));
-				MessageBox.Show(this, ResourceMessages.LocalizedText.ResourceText05(), ex.ToString());
+				MessageBox.Show(this, string.Format(ResourceMessages.LocalizedText.ResourceText05(), ex.ToString()), Text);
 			}  } protected override void Dispose (bool disposing) {
 			if (disposing && this.components != null) components.Dispose();
 			base.Dispose(disposing);

@@ -20,6 +20,7 @@ namespace XmlPatching
 					Directory.CreateDirectory (bakDirPath);
 				
 				string bakFilePath = Path.Combine (bakDirPath, fileName);
+				Directory.CreateDirectory (Path.GetDirectoryName (bakFilePath));
 				if (!File.Exists (bakFilePath))
 					File.Copy(currentFilePath, Path.Combine(bakDirPath, fileName));
 				

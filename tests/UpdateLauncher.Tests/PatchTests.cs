@@ -148,6 +148,9 @@ namespace UpdateLauncher.Tests
             Assert.False(Directory.Exists(Path.Combine(_root, "cache")));
             for (int i = 0; i < 100 && !File.Exists(Support.App("ran.txt")); i++) Thread.Sleep(100);
             Assert.Equal(Path.Combine(_root, "app"), File.ReadAllText(Support.App("ran.txt")).Trim());
+            Mutex mutex = new Mutex(false, "Product");
+            Assert.True(mutex.WaitOne(10000));
+            mutex.ReleaseMutex();
 
             Serve("3.0", "<patch name=\"update\"><component type=\"replace\" name=\"a.txt\" /></patch><patch name=\"keep\" />");
             LoadSettings();
