@@ -7,11 +7,11 @@ namespace RemoteUpdating
 {
 	public class RemoteUpdateSource : Updating.UpdateSource
 	{	
-		private f3714e360119f4baa9ffdb82e7ff1d339.IRemoteUpdateService remoteService;
+		private IRemoteUpdateService remoteService;
 
 		public RemoteUpdateSource () { }
 		public RemoteUpdateSource(string sourceName, System.Version version) : base(sourceName, version) {
-			remoteService = (f3714e360119f4baa9ffdb82e7ff1d339.IRemoteUpdateService ) Activator.GetObject (typeof (f3714e360119f4baa9ffdb82e7ff1d339.IRemoteUpdateService ),PriteTra.Update.Client.Configuration.GetServiceUrl ()); }
+			remoteService = (IRemoteUpdateService ) Activator.GetObject (typeof (IRemoteUpdateService ),PriteTra.Update.Client.Configuration.GetServiceUrl ()); }
 
 		protected override StatusModels.UpdateStatus LoadManifest ()
 		{

@@ -8,7 +8,7 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
-using f3714e360119f4baa9ffdb82e7ff1d339;
+using RaldaVia.Update.Common;
 
 namespace UpdateServiceStub
 {

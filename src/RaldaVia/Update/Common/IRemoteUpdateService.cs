@@ -1,6 +1,6 @@
 using System;
 
-namespace f3714e360119f4baa9ffdb82e7ff1d339
+namespace RaldaVia.Update.Common
 {
     /// <summary>
     /// The update service, reached by .NET Remoting.
