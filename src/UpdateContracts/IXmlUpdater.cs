@@ -11,16 +11,16 @@ namespace UpdateContracts
         /// Applies the component.
         /// </summary>
         /// <param name="updateFolder">Application folder.</param>
-        /// <param name="backupFolder">Cache folder that holds the package.</param>
+        /// <param name="cacheFolder">Cache folder that holds the package.</param>
         /// <param name="node">Component's element from the patch document.</param>
-        void UpdateNode(string updateFolder, string backupFolder, XmlElement node);
+        void UpdateNode(string updateFolder, string cacheFolder, XmlElement node);
 
         /// <summary>
         /// Reverts the component.
         /// </summary>
         /// <param name="updateFolder">Application folder.</param>
-        /// <param name="backupFolder">Cache folder that holds the package.</param>
+        /// <param name="cacheFolder">Cache folder that holds the package.</param>
         /// <param name="node">Component's element from the patch document.</param>
-        void InsertNode(string updateFolder, string backupFolder, XmlElement node);
+        void InsertNode(string updateFolder, string cacheFolder, XmlElement node);
     }
 }

@@ -88,7 +88,7 @@ namespace UpdateLauncher
 				SetStatusText(ResourceMessages.LocalizedText.ResourceText11());
 				// A saved manifest is used only if it verifies. In that branch succeeded stays
 				// true.
-				if (status != null && source.Verify(status)) source.DownloadPackage(status, Configuration.GetBackupFolder(), new IndexHandler(SetProgressMaximum), new IndexHandler(SetProgressValue));
+				if (status != null && source.Verify(status)) source.DownloadPackage(status, Configuration.GetCacheFolder(), new IndexHandler(SetProgressMaximum), new IndexHandler(SetProgressValue));
 				else succeeded = source.FetchUpdate(new IndexHandler(SetProgressMaximum), new IndexHandler(SetProgressValue));
 				// The mutex is named after the product. Owning it here means no running instance
 				// holds it, which is the precondition for patching.
@@ -127,12 +127,12 @@ namespace UpdateLauncher
 					// the form just closes. This means no second instance is launched while one is
 					// running.
 					if (mutex != null && mutex.WaitOne(10, false)) held++;
-					if (held > 0 && Configuration.GetStagingFolder() != null) {
-						FileInfo stagingFile = new FileInfo(Configuration.GetStagingFolder());
-						ProcessStartInfo startInfo = new ProcessStartInfo(Configuration.GetStagingFolder());
+					if (held > 0 && Configuration.GetRestartPath() != null) {
+						FileInfo restartFile = new FileInfo(Configuration.GetRestartPath());
+						ProcessStartInfo startInfo = new ProcessStartInfo(Configuration.GetRestartPath());
 						startInfo.ErrorDialog = false;
 						startInfo.UseShellExecute = true;
-						startInfo.WorkingDirectory = stagingFile.DirectoryName;
+						startInfo.WorkingDirectory = restartFile.DirectoryName;
 						ProcessStartInfo launchInfo = startInfo;
 						Process.Start(launchInfo);
 					} if (closeHandler == null) {

@@ -44,7 +44,7 @@ namespace Updating
 						throw new UpdateErrors.UpdateException (message, new string [] {compType, element.GetAttribute (Protect_System.StringTable.Get (16))});
 					}
 					
-					component.UpdateNode (PriteTra.Update.Client.Configuration.GetUpdateFolder (), PriteTra.Update.Client.Configuration.GetBackupFolder (), element);
+					component.UpdateNode (PriteTra.Update.Client.Configuration.GetUpdateFolder (), PriteTra.Update.Client.Configuration.GetCacheFolder (), element);
 					applied++;
 				}
 			} 
@@ -55,7 +55,7 @@ namespace Updating
 					XmlElement element = (XmlElement)nodes [i];
 					UpdateContracts.IXmlUpdater component = PriteTra.Update.Client.Configuration.GetAction (element.GetAttribute (Protect_System.StringTable.Get (36)));
 					if (component != null)
-						component.InsertNode (PriteTra.Update.Client.Configuration.GetUpdateFolder (), PriteTra.Update.Client.Configuration.GetBackupFolder (), element);
+						component.InsertNode (PriteTra.Update.Client.Configuration.GetUpdateFolder (), PriteTra.Update.Client.Configuration.GetCacheFolder (), element);
 				}
 				throw;
 			}
@@ -63,17 +63,17 @@ namespace Updating
 
 		public void DeleteTempFiles ()
 		{
-			string updateDataPath = Path.Combine (PriteTra.Update.Client.Configuration.GetBackupFolder (), Protect_System.StringTable.Get (37));
+			string updateDataPath = Path.Combine (PriteTra.Update.Client.Configuration.GetCacheFolder (), Protect_System.StringTable.Get (37));
 			if (File.Exists (updateDataPath)) File.Delete (updateDataPath);
 			
-			string updateFilePath = Path.Combine (PriteTra.Update.Client.Configuration.GetBackupFolder (), Protect_System.StringTable.Get (38));
+			string updateFilePath = Path.Combine (PriteTra.Update.Client.Configuration.GetCacheFolder (), Protect_System.StringTable.Get (38));
 			if (File.Exists (updateFilePath)) File.Delete (updateFilePath);
 		}
 
 		public StatusModels.UpdateStatus LoadSavedManifest ()
 		{
-			string updateDataPath = Path.Combine (PriteTra.Update.Client.Configuration.GetBackupFolder (), Protect_System.StringTable.Get (37));
-			string updateFilePath = Path.Combine (PriteTra.Update.Client.Configuration.GetBackupFolder (), Protect_System.StringTable.Get (38));
+			string updateDataPath = Path.Combine (PriteTra.Update.Client.Configuration.GetCacheFolder (), Protect_System.StringTable.Get (37));
+			string updateFilePath = Path.Combine (PriteTra.Update.Client.Configuration.GetCacheFolder (), Protect_System.StringTable.Get (38));
 			
 			if (File.Exists (updateDataPath) && File.Exists (updateFilePath))
 			{
@@ -90,8 +90,8 @@ namespace Updating
 		{
 			manifest = status;
 			sizeHandler (status.UpdateSize);
-			string updataDataPath = Path.Combine (PriteTra.Update.Client.Configuration.GetBackupFolder (),  Protect_System.StringTable.Get (37));
-			string updateFilePath = Path.Combine (PriteTra.Update.Client.Configuration.GetBackupFolder (), Protect_System.StringTable.Get (38));
+			string updataDataPath = Path.Combine (PriteTra.Update.Client.Configuration.GetCacheFolder (),  Protect_System.StringTable.Get (37));
+			string updateFilePath = Path.Combine (PriteTra.Update.Client.Configuration.GetCacheFolder (), Protect_System.StringTable.Get (38));
 			using (FileStream fs = new FileStream (updataDataPath, FileMode.Append))
 			{
 				int startPos = (int)fs.Length;
@@ -122,10 +122,10 @@ namespace Updating
 			if (manifest == null) return false;
 			sizeHandler (manifest.UpdateSize);
 			
-			string uploadFilePath = Path.Combine (PriteTra.Update.Client.Configuration.GetBackupFolder (), Protect_System.StringTable.Get (38));
+			string uploadFilePath = Path.Combine (PriteTra.Update.Client.Configuration.GetCacheFolder (), Protect_System.StringTable.Get (38));
 			using (FileStream fs = new FileStream (uploadFilePath, FileMode.Create)) new XmlSerializer (typeof (StatusModels.UpdateStatus )).Serialize (fs, manifest);
 			
-			string updateDataPath = Path.Combine (PriteTra.Update.Client.Configuration.GetBackupFolder (), Protect_System.StringTable.Get (37));
+			string updateDataPath = Path.Combine (PriteTra.Update.Client.Configuration.GetCacheFolder (), Protect_System.StringTable.Get (37));
 			
 			int startPos = 0;
 			
@@ -154,7 +154,7 @@ namespace Updating
 			writeFS = new FileStream (updateDataPath, FileMode.Open);
 			try
 			{
-				ExtractZip(writeFS, PriteTra.Update.Client.Configuration.GetBackupFolder ());
+				ExtractZip(writeFS, PriteTra.Update.Client.Configuration.GetCacheFolder ());
 			}
 			finally
 			{
@@ -175,7 +175,7 @@ namespace Updating
 
 		public bool LoadDocument ()
 		{
-			string configPath = Path.Combine (PriteTra.Update.Client.Configuration.GetBackupFolder (), Protect_System.StringTable.Get (41));
+			string configPath = Path.Combine (PriteTra.Update.Client.Configuration.GetCacheFolder (), Protect_System.StringTable.Get (41));
 			if (File.Exists (configPath))
 			{
 				patchDocument = new XmlDocument();
@@ -188,7 +188,7 @@ namespace Updating
 
 		public void ClearCache ()
 		{
-			Directory.Delete(PriteTra.Update.Client.Configuration.GetBackupFolder (), true);
+			Directory.Delete(PriteTra.Update.Client.Configuration.GetCacheFolder (), true);
 		}
 
 		public void RevertPatches(string patchName)
@@ -199,7 +199,7 @@ namespace Updating
 				XmlElement element = (XmlElement)nodeList [i];
 				UpdateContracts.IXmlUpdater component = PriteTra.Update.Client.Configuration.GetAction (element.GetAttribute (Protect_System.StringTable.Get (36)));
 				if (component != null)
-					component.InsertNode (PriteTra.Update.Client.Configuration.GetUpdateFolder (), PriteTra.Update.Client.Configuration.GetBackupFolder (), element);
+					component.InsertNode (PriteTra.Update.Client.Configuration.GetUpdateFolder (), PriteTra.Update.Client.Configuration.GetCacheFolder (), element);
 			}
 		}
 

@@ -8,14 +8,14 @@ namespace XmlPatching
 {
 	public class XmlPatcher : UpdateContracts.IXmlUpdater
 	{
-		public void UpdateNode(string updateFolder, string backupFolder, XmlElement element)
+		public void UpdateNode(string updateFolder, string cacheFolder, XmlElement element)
 		{
 			string fileName = element.GetAttribute(Protect_System.StringTable.Get (42));
 			
 			string currentFilePath = Path.Combine (updateFolder, fileName);
 			if (File.Exists(currentFilePath))
 			{
-				string bakDirPath = Path.Combine (backupFolder, Protect_System.StringTable.Get (22));
+				string bakDirPath = Path.Combine (cacheFolder, Protect_System.StringTable.Get (22));
 				if (!Directory.Exists (bakDirPath))
 					Directory.CreateDirectory (bakDirPath);
 				
@@ -63,12 +63,12 @@ namespace XmlPatching
 			}
 		}
 
-		public void InsertNode (string updateFolder, string backupFolder, XmlElement element)
+		public void InsertNode (string updateFolder, string cacheFolder, XmlElement element)
 		{
 			string fileName = element.GetAttribute(Protect_System.StringTable.Get (42));
 			
 			string currentFilePath = Path.Combine (updateFolder, fileName);
-			string bakFilePath = Path.Combine (Path.Combine (backupFolder, Protect_System.StringTable.Get (22)), fileName);
+			string bakFilePath = Path.Combine (Path.Combine (cacheFolder, Protect_System.StringTable.Get (22)), fileName);
 			
 			if (File.Exists(bakFilePath)) File.Copy (bakFilePath, currentFilePath, true);
 		}

@@ -73,7 +73,7 @@ namespace UpdateLauncher.Tests
             Assert.True(source.Verify(saved));
             Assert.False(source.Verify(new UpdateStatus("Product/9.0", 1)));
             List<int> positions = new List<int>();
-            source.DownloadPackage(saved, Configuration.GetBackupFolder(), s => { }, positions.Add);
+            source.DownloadPackage(saved, Configuration.GetCacheFolder(), s => { }, positions.Add);
             Assert.Equal(new[] { 3000, 4024, 5048, package.Length }, positions);
             Assert.Equal(new string('x', 5000), File.ReadAllText(Support.Cache("data.txt")));
             Assert.Null(source.LoadSavedManifest());

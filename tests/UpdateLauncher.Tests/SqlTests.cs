@@ -34,11 +34,11 @@ namespace UpdateLauncher.Tests
                 IXmlUpdater handler = Configuration.GetAction("sql");
                 XmlElement component = Component("executeBeforeRemove=\"create.sql\" executeAfterCopy=\"drop.sql\"");
 
-                handler.UpdateNode(Configuration.GetUpdateFolder(), Configuration.GetBackupFolder(), component);
+                handler.UpdateNode(Configuration.GetUpdateFolder(), Configuration.GetCacheFolder(), component);
                 Assert.Equal("a,b", Query(database, "SELECT group_concat(name) FROM items"));
-                handler.InsertNode(Configuration.GetUpdateFolder(), Configuration.GetBackupFolder(), component);
+                handler.InsertNode(Configuration.GetUpdateFolder(), Configuration.GetCacheFolder(), component);
                 Assert.Equal("0", Query(database, "SELECT count(*) FROM sqlite_master"));
-                Assert.Throws<SqlException>(() => handler.UpdateNode(Configuration.GetUpdateFolder(), Configuration.GetBackupFolder(), Component("executeBeforeRemove=\"bad.sql\"")));
+                Assert.Throws<SqlException>(() => handler.UpdateNode(Configuration.GetUpdateFolder(), Configuration.GetCacheFolder(), Component("executeBeforeRemove=\"bad.sql\"")));
             }
         }
 
@@ -47,9 +47,9 @@ namespace UpdateLauncher.Tests
         {
             Support.LoadSettings(_root);
             IXmlUpdater handler = Configuration.GetAction("sql");
-            Exception error = Assert.Throws<UpdateException>(() => handler.UpdateNode(Configuration.GetUpdateFolder(), Configuration.GetBackupFolder(), Component("")));
+            Exception error = Assert.Throws<UpdateException>(() => handler.UpdateNode(Configuration.GetUpdateFolder(), Configuration.GetCacheFolder(), Component("")));
             Assert.Equal(string.Format(LocalizedText.ResourceText16(), "db", "executeBeforeRemove"), error.Message);
-            error = Assert.Throws<UpdateException>(() => handler.InsertNode(Configuration.GetUpdateFolder(), Configuration.GetBackupFolder(), Component("")));
+            error = Assert.Throws<UpdateException>(() => handler.InsertNode(Configuration.GetUpdateFolder(), Configuration.GetCacheFolder(), Component("")));
             Assert.Equal(string.Format(LocalizedText.ResourceText16(), "db", "executeAfterCopy"), error.Message);
         }
 

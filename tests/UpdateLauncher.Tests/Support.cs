@@ -57,7 +57,7 @@ namespace UpdateLauncher.Tests
 
         public static string Cache(string name)
         {
-            return Path.Combine(Configuration.GetBackupFolder(), name);
+            return Path.Combine(Configuration.GetCacheFolder(), name);
         }
 
         public static string App(string name)

@@ -120,9 +120,9 @@ namespace PriteTra.Update.Client
         }
 
         /// <summary>
-        /// Gets the backup path.
+        /// Gets the backup path, the program that is started after the update.
         /// </summary>
-        public static string GetStagingFolder()
+        public static string GetRestartPath()
         {
             return _backupPath;
         }
@@ -183,9 +183,9 @@ namespace PriteTra.Update.Client
         }
 
         /// <summary>
-        /// Gets the scripts path.
+        /// Gets the scripts path, the cache folder that holds the package.
         /// </summary>
-        public static string GetBackupFolder()
+        public static string GetCacheFolder()
         {
             return _scriptsPath;
         }
