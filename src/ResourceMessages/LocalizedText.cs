@@ -46,15 +46,15 @@ namespace ResourceMessages {
             }
         }
 
-        internal static string ResourceText01() {
+        internal static string ProviderNotFoundText() {
             return Manager.GetString(Protect_System.StringTable.Get(45), resourceCulture);
         }
         
-        internal static string ResourceText02() {
+        internal static string ExecutablePathInvalidText() {
             return Manager.GetString(Protect_System.StringTable.Get(46), resourceCulture);
         }
         
-        internal static string ResourceText03() {
+        internal static string ScriptsPathMissingText() {
             return Manager.GetString(Protect_System.StringTable.Get(47), resourceCulture);
         }
         
@@ -62,15 +62,15 @@ namespace ResourceMessages {
             return Manager.GetString(Protect_System.StringTable.Get(48), resourceCulture);
         }
         
-        internal static string ResourceText05() {
+        internal static string UpdateFailedText() {
             return Manager.GetString(Protect_System.StringTable.Get(49), resourceCulture);
         }
         
-        internal static string ResourceText06() {
+        internal static string ErrorTraceText() {
             return Manager.GetString(Protect_System.StringTable.Get(50), resourceCulture);
         }
         
-        internal static string ResourceText07() {
+        internal static string ExecuteAfterCopyText() {
             return Manager.GetString(Protect_System.StringTable.Get(19), resourceCulture);
         }
         
@@ -78,28 +78,28 @@ namespace ResourceMessages {
             return Manager.GetString(Protect_System.StringTable.Get(51), resourceCulture);
         }
         
-        internal static string ResourceText09() {
+        internal static string ApplyingText() {
             return Manager.GetString(Protect_System.StringTable.Get(52), resourceCulture);
         }
         
-        internal static string ResourceText10() {
+        internal static string CloseProductText() {
             return Manager.GetString(Protect_System.StringTable.Get(53), resourceCulture);
         }
         
-        internal static string ResourceText11() {
+        internal static string DownloadingText() {
             return Manager.GetString(Protect_System.StringTable.Get(54), resourceCulture);
         }
         
-        internal static string ResourceText12() {
+        internal static string PatchDocumentMissingText() {
             return Manager.GetString(Protect_System.StringTable.Get(55), resourceCulture);
         }
 
-        internal static string ResourceText13()
+        internal static string NoUpdateText()
         {
             return Manager.GetString(Protect_System.StringTable.Get(56), resourceCulture);
         }
 
-        internal static string ResourceText14()
+        internal static string WaitingForProductText()
         {
             return Manager.GetString(Protect_System.StringTable.Get(57), resourceCulture);
         }
@@ -108,7 +108,7 @@ namespace ResourceMessages {
             return Manager.GetString(Protect_System.StringTable.Get(58), resourceCulture);
         }
         
-        internal static string ResourceText16() {
+        internal static string AttributeMissingText() {
             return Manager.GetString(Protect_System.StringTable.Get(59), resourceCulture);
         }
     }

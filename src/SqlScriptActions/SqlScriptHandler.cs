@@ -23,7 +23,7 @@ namespace SqlScriptActions
 		{
 			string filename = node.GetAttribute("executeBeforeRemove");
 			if (string.Empty == filename)
-				throw new UpdateException(string.Format(LocalizedText.ResourceText16(), node.GetAttribute("name"), "executeBeforeRemove"));
+				throw new UpdateException(string.Format(LocalizedText.AttributeMissingText(), node.GetAttribute("name"), "executeBeforeRemove"));
 			ExecuteScript(currentFilesPath, filename);
 		}
 		/// <summary>
@@ -36,7 +36,7 @@ namespace SqlScriptActions
 		{
 			string filename = node.GetAttribute("executeAfterCopy");
 			if (string.Empty == filename)
-				throw new UpdateException(LocalizedText.ResourceText16(), node.GetAttribute("name"), LocalizedText.ResourceText07());
+				throw new UpdateException(LocalizedText.AttributeMissingText(), node.GetAttribute("name"), LocalizedText.ExecuteAfterCopyText());
 			ExecuteScript(currentFilesPath, filename);
 		}
 		#endregion

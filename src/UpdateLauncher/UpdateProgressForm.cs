@@ -60,14 +60,14 @@ namespace UpdateLauncher
 					return;
 				} MessageBox.Show(this, message, Text, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 			} } protected virtual void WaitForMutex (Mutex mutex) {
-			SetStatusText(ResourceMessages.LocalizedText.ResourceText14());
+			SetStatusText(ResourceMessages.LocalizedText.WaitingForProductText());
 			// The message is posted once only. Each pass of the loop below just shows the message
 			// again and waits another 5 seconds.
 			PostMessage(BroadcastHandle, WakeMessageId, 0, 0);
 			// The message is shown before every wait. ShowError uses a synchronous Invoke, so the
 			// worker blocks until the user dismisses the box, and only then waits on the mutex.
 			do {
-				ShowError(string.Format(ResourceMessages.LocalizedText.ResourceText10(), ProductName));
+				ShowError(string.Format(ResourceMessages.LocalizedText.CloseProductText(), ProductName));
 			} while (!mutex.WaitOne(5000, false)); } protected Version ReadLocalVersion () {
 			string path = Path.Combine(Configuration.GetUpdateFolder(), Protect_System.StringTable.Get(25));
 			// A missing version file counts as 0.0, so any published version is treated as newer.
@@ -85,7 +85,7 @@ namespace UpdateLauncher
 				RemoteUpdateSource source = new RemoteUpdateSource(ProductName, ReadLocalVersion());
 				UpdateStatus status = source.LoadSavedManifest();
 				bool succeeded = true;
-				SetStatusText(ResourceMessages.LocalizedText.ResourceText11());
+				SetStatusText(ResourceMessages.LocalizedText.DownloadingText());
 				// A saved manifest is used only if it verifies. In that branch succeeded stays
 				// true.
 				if (status != null && source.Verify(status)) source.DownloadPackage(status, Configuration.GetCacheFolder(), new IndexHandler(SetProgressMaximum), new IndexHandler(SetProgressValue));
@@ -94,16 +94,16 @@ namespace UpdateLauncher
 				// holds it, which is the precondition for patching.
 				mutex = new Mutex(false, Configuration.GetProductName());
 				if (!succeeded) {
-					SetStatusText(ResourceMessages.LocalizedText.ResourceText13());
-					if (!IsSilent)ShowError(ResourceMessages.LocalizedText.ResourceText13());
+					SetStatusText(ResourceMessages.LocalizedText.NoUpdateText());
+					if (!IsSilent)ShowError(ResourceMessages.LocalizedText.NoUpdateText());
 				} else {
 					try {
 						if (!mutex.WaitOne(10, true))WaitForMutex(mutex);
 						held++;
 					} catch (AbandonedMutexException abandoned) {
 						if (abandoned.Mutex != null) abandoned.Mutex.ReleaseMutex();
-					} SetStatusText(ResourceMessages.LocalizedText.ResourceText09());
-					if (!source.LoadDocument()) throw new UpdateException(ResourceMessages.LocalizedText.ResourceText12());
+					} SetStatusText(ResourceMessages.LocalizedText.ApplyingText());
+					if (!source.LoadDocument()) throw new UpdateException(ResourceMessages.LocalizedText.PatchDocumentMissingText());
 					try {
 						source.ApplyPatches(Protect_System.StringTable.Get(26));
 					} finally {
@@ -117,8 +117,8 @@ namespace UpdateLauncher
 				while ((error is ConfigurationException || error is TargetInvocationException) && error.InnerException != null) error = error.InnerException;
 				// A thread abort is not logged or shown.
 				if (!(error is ThreadAbortException)) {
-					Trace.WriteLine(string.Format(ResourceMessages.LocalizedText.ResourceText06(), DateTime.Now.ToString(), error.ToString()));
-					ShowError(string.Format(ResourceMessages.LocalizedText.ResourceText05(), error.ToString()));
+					Trace.WriteLine(string.Format(ResourceMessages.LocalizedText.ErrorTraceText(), DateTime.Now.ToString(), error.ToString()));
+					ShowError(string.Format(ResourceMessages.LocalizedText.UpdateFailedText(), error.ToString()));
 				}
 			} finally {
 				try {
@@ -140,7 +140,7 @@ namespace UpdateLauncher
 					} Invoke(closeHandler);
 				} catch (Exception closeError) {
 					error = closeError;
-					Trace.WriteLine(string.Format(ResourceMessages.LocalizedText.ResourceText06(), DateTime.Now.ToString(), error.ToString()));
+					Trace.WriteLine(string.Format(ResourceMessages.LocalizedText.ErrorTraceText(), DateTime.Now.ToString(), error.ToString()));
 				}
 				// Every hold taken above is released, so the mutex is not left abandoned when this
 				// thread ends.
@@ -181,14 +181,14 @@ namespace UpdateLauncher
 					WorkerThread.Start();
 				}
 			} catch (Exception ex) {
-				Trace.WriteLine(string.Format(ResourceMessages.LocalizedText.ResourceText06(), DateTime.Now.ToString(), ex.ToString()));
-				MessageBox.Show(this, string.Format(ResourceMessages.LocalizedText.ResourceText05(), ex.ToString()), Text);
+				Trace.WriteLine(string.Format(ResourceMessages.LocalizedText.ErrorTraceText(), DateTime.Now.ToString(), ex.ToString()));
+				MessageBox.Show(this, string.Format(ResourceMessages.LocalizedText.UpdateFailedText(), ex.ToString()), Text);
 			}  } protected void OnCloseClicked (object sender, EventArgs e) {
 			try {
 				this.Close();
 			} catch (Exception ex) {
-				Trace.WriteLine(string.Format(ResourceMessages.LocalizedText.ResourceText06(), DateTime.Now.ToString(), ex.ToString()));
-				MessageBox.Show(this, string.Format(ResourceMessages.LocalizedText.ResourceText05(), ex.ToString()), Text);
+				Trace.WriteLine(string.Format(ResourceMessages.LocalizedText.ErrorTraceText(), DateTime.Now.ToString(), ex.ToString()));
+				MessageBox.Show(this, string.Format(ResourceMessages.LocalizedText.UpdateFailedText(), ex.ToString()), Text);
 			}  } protected override void Dispose (bool disposing) {
 			if (disposing && this.components != null) components.Dispose();
 			base.Dispose(disposing);

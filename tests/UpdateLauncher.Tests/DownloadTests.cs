@@ -51,12 +51,12 @@ namespace UpdateLauncher.Tests
             File.WriteAllText(Support.App("version.txt"), "2.0");
             TestForm form = new TestForm();
             form.RunOnWorker();
-            Assert.Equal(LocalizedText.ResourceText13(), form.Statuses.Last());
-            Assert.Equal(new[] { LocalizedText.ResourceText13() }, form.Errors);
+            Assert.Equal(LocalizedText.NoUpdateText(), form.Statuses.Last());
+            Assert.Equal(new[] { LocalizedText.NoUpdateText() }, form.Errors);
 
             TestForm silent = new TestForm("/silent");
             silent.RunOnWorker();
-            Assert.Equal(LocalizedText.ResourceText13(), silent.Statuses.Last());
+            Assert.Equal(LocalizedText.NoUpdateText(), silent.Statuses.Last());
             Assert.Empty(silent.Errors);
         }
 

@@ -80,9 +80,9 @@ namespace UpdateLauncher.Tests
 
             const string unknown = "Nowhere.Handler, Nowhere";
             Exception error = Assert.Throws<ConfigurationErrorsException>(() => Support.LoadSettings(_root, "<provider name=\"x\" type=\"" + unknown + "\" />"));
-            Assert.Equal(string.Format(LocalizedText.ResourceText01(), unknown), error.Message);
+            Assert.Equal(string.Format(LocalizedText.ProviderNotFoundText(), unknown), error.Message);
             error = Assert.Throws<ConfigurationErrorsException>(() => Support.LoadSettings(_root, "", "ExecutablePath", Path.Combine(_root, "missing")));
-            Assert.Equal(LocalizedText.ResourceText02(), error.Message);
+            Assert.Equal(LocalizedText.ExecutablePathInvalidText(), error.Message);
         }
 
         [Fact]
@@ -170,7 +170,7 @@ namespace UpdateLauncher.Tests
             form.RunOnWorker();
             Assert.Equal("old", File.ReadAllText(Support.App("a.txt")));
             string error = "UpdateErrors.UpdateException: " + string.Format(LocalizedText.PatchNotFoundText(), "nosuch", "c2");
-            Assert.StartsWith(string.Format(LocalizedText.ResourceText05(), error), form.Errors.Single());
+            Assert.StartsWith(string.Format(LocalizedText.UpdateFailedText(), error), form.Errors.Single());
         }
 
         [Fact]
@@ -190,8 +190,8 @@ namespace UpdateLauncher.Tests
             held.WaitOne();
             TestForm form = new TestForm { OnError = message => release.Set() };
             form.RunOnWorker();
-            Assert.Equal(new[] { string.Format(LocalizedText.ResourceText10(), "Product") }, form.Errors);
-            Assert.Equal(new[] { LocalizedText.ResourceText11(), LocalizedText.ResourceText14(), LocalizedText.ResourceText09() }, form.Statuses);
+            Assert.Equal(new[] { string.Format(LocalizedText.CloseProductText(), "Product") }, form.Errors);
+            Assert.Equal(new[] { LocalizedText.DownloadingText(), LocalizedText.WaitingForProductText(), LocalizedText.ApplyingText() }, form.Statuses);
             Assert.Equal("new 2.0", File.ReadAllText(Support.App("a.txt")));
         }
     }

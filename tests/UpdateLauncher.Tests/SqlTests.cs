@@ -48,9 +48,9 @@ namespace UpdateLauncher.Tests
             Support.LoadSettings(_root);
             IXmlUpdater handler = Configuration.GetAction("sql");
             Exception error = Assert.Throws<UpdateException>(() => handler.UpdateNode(Configuration.GetUpdateFolder(), Configuration.GetCacheFolder(), Component("")));
-            Assert.Equal(string.Format(LocalizedText.ResourceText16(), "db", "executeBeforeRemove"), error.Message);
+            Assert.Equal(string.Format(LocalizedText.AttributeMissingText(), "db", "executeBeforeRemove"), error.Message);
             error = Assert.Throws<UpdateException>(() => handler.InsertNode(Configuration.GetUpdateFolder(), Configuration.GetCacheFolder(), Component("")));
-            Assert.Equal(string.Format(LocalizedText.ResourceText16(), "db", "executeAfterCopy"), error.Message);
+            Assert.Equal(string.Format(LocalizedText.AttributeMissingText(), "db", "executeAfterCopy"), error.Message);
         }
 
         private static string Query(string database, string sql)

@@ -58,14 +58,14 @@ namespace PriteTra.Update.Client
             string baseDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             _executablesPath = Path.Combine(baseDir, (string) table["ExecutablePath"]);
             if ( null == _executablesPath || _executablesPath == string.Empty || !Directory.Exists(_executablesPath) )
-                throw new ConfigurationErrorsException(LocalizedText.ResourceText02());
+                throw new ConfigurationErrorsException(LocalizedText.ExecutablePathInvalidText());
 
             // If the backup path exits, takes it.
             if (table.Contains("BackupPath")) _backupPath = Path.Combine(_executablesPath, (string)table["BackupPath"]);
 
             _scriptsPath = Path.Combine(baseDir, (string) table["ScriptsPath"]);
             if ( null == _scriptsPath || _scriptsPath == string.Empty )
-                throw new ConfigurationErrorsException(LocalizedText.ResourceText03());
+                throw new ConfigurationErrorsException(LocalizedText.ScriptsPathMissingText());
             if (!Directory.Exists(_scriptsPath))
                 Directory.CreateDirectory(_scriptsPath);
 
@@ -87,7 +87,7 @@ namespace PriteTra.Update.Client
 
                 Type providerType = Type.GetType(path);
                 if (null == providerType)
-                    throw new ConfigurationErrorsException(string.Format(LocalizedText.ResourceText01(), path));
+                    throw new ConfigurationErrorsException(string.Format(LocalizedText.ProviderNotFoundText(), path));
 
                 // It's not necessary to check the cast because everybody that
                 // have an provider attribute must implement the IXmlUpdater interface.
