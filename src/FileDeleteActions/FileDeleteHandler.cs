@@ -16,8 +16,8 @@ namespace FileDeleteActions
             string origin, safetyName;
             ReadFileNames(node, out origin, out safetyName);
             string safeFile = CombineInside(afterFilesPath, safetyName);
-            string safeNewFile = CombineInside(Path.Combine(currentFilesPath, StringTable.Get(22)), safetyName);
-            CopyFileIfExists(safeFile, safeNewFile);
+            string safeBackupFile = CombineInside(Path.Combine(currentFilesPath, StringTable.Get(22)), safetyName);
+            CopyFileIfExists(safeFile, safeBackupFile);
             File.Delete(safeFile);
         }
 
@@ -26,8 +26,8 @@ namespace FileDeleteActions
             string origin, safetyName;
             ReadFileNames(node, out origin, out safetyName);
             string safeFile = CombineInside(afterFilesPath, safetyName);
-            string safeNewFile = CombineInside(Path.Combine(currentFilesPath, StringTable.Get(22)), safetyName);
-            CopyFileIfExists(safeNewFile, safeFile);
+            string safeBackupFile = CombineInside(Path.Combine(currentFilesPath, StringTable.Get(22)), safetyName);
+            CopyFileIfExists(safeBackupFile, safeFile);
         }
     }
 }

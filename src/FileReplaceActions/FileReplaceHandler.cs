@@ -23,10 +23,10 @@ namespace FileReplaceActions
             string origin, safetyName;
             ReadFileNames(node, out origin, out safetyName);
             string safeOriginalFile = CombineInside(afterFilesPath, safetyName);
-            string safeNewFile = CombineInside(Path.Combine(currentFilesPath, StringTable.Get(22)), safetyName);
-            string safeCurrentFile = CombineInside(currentFilesPath, origin);
-            CopyFileIfExists(safeOriginalFile, safeNewFile);
-            CopyFileIfExists(safeCurrentFile, safeOriginalFile);
+            string safeBackupFile = CombineInside(Path.Combine(currentFilesPath, StringTable.Get(22)), safetyName);
+            string safePackageFile = CombineInside(currentFilesPath, origin);
+            CopyFileIfExists(safeOriginalFile, safeBackupFile);
+            CopyFileIfExists(safePackageFile, safeOriginalFile);
         }
 
         /// <summary>
@@ -40,13 +40,13 @@ namespace FileReplaceActions
             string origin, safetyName;
             ReadFileNames(node, out origin, out safetyName);
             string safeOriginalFile = CombineInside(afterFilesPath, safetyName);
-            string safeNewFile = CombineInside(Path.Combine(currentFilesPath, StringTable.Get(22)), safetyName);
-            if (!File.Exists(safeNewFile))
+            string safeBackupFile = CombineInside(Path.Combine(currentFilesPath, StringTable.Get(22)), safetyName);
+            if (!File.Exists(safeBackupFile))
             {
                 File.Delete(safeOriginalFile);
                 return;
             }
-            CopyFileIfExists(safeNewFile, safeOriginalFile);
+            CopyFileIfExists(safeBackupFile, safeOriginalFile);
         }
 
         #endregion

@@ -15,10 +15,10 @@ namespace RemoteUpdating
 
 		protected override StatusModels.UpdateStatus LoadManifest ()
 		{
-			StatusModels.UpdateStatus t = new StatusModels.UpdateStatus ();
-			remoteService.GetUpdateInfo(sourceName, version, out t.UpdateSize, out t.UpdateId);
-			if (t.UpdateSize == 0) return null;
-			return t;
+			StatusModels.UpdateStatus status = new StatusModels.UpdateStatus ();
+			remoteService.GetUpdateInfo(sourceName, version, out status.UpdateSize, out status.UpdateId);
+			if (status.UpdateSize == 0) return null;
+			return status;
 		}
 
 		protected override byte[] ReadBytes (int startPosition, int length) { return remoteService.ReadUpdateData(manifest.UpdateId, startPosition, length); }

@@ -26,7 +26,7 @@ namespace UpdateLauncher
 		public bool IsSilent;
 		protected Thread WorkerThread;
 		private IContainer components = null;
-		protected delegate void ShowErrorHandler (string message);
+		protected delegate void TextHandler (string message);
 		protected delegate void CloseFormHandler ();
 		protected ProgressBar ProgressIndicator;
 		protected Button CloseButton;
@@ -54,7 +54,7 @@ namespace UpdateLauncher
 			// is dropped.
 			if (IsDisposed == false) {
 				if (InvokeRequired) {
-					ShowErrorHandler handler = new ShowErrorHandler(ShowError);
+					TextHandler handler = new TextHandler(ShowError);
 					Invoke(handler, new object[]{
 							       message});
 					return;
@@ -80,7 +80,6 @@ namespace UpdateLauncher
 			Mutex mutex = null;
 			int held = 0;
 			Exception error;
-			CloseFormHandler closeHandler = null;
 			try {
 				RemoteUpdateSource source = new RemoteUpdateSource(ProductName, ReadLocalVersion());
 				UpdateStatus status = source.LoadSavedManifest();
@@ -133,14 +132,10 @@ namespace UpdateLauncher
 						startInfo.ErrorDialog = false;
 						startInfo.UseShellExecute = true;
 						startInfo.WorkingDirectory = restartFile.DirectoryName;
-						ProcessStartInfo launchInfo = startInfo;
-						Process.Start(launchInfo);
-					} if (closeHandler == null) {
-						closeHandler = new CloseFormHandler(CloseForm);
-					} Invoke(closeHandler);
+						Process.Start(startInfo);
+					} Invoke(new CloseFormHandler(CloseForm));
 				} catch (Exception closeError) {
-					error = closeError;
-					Trace.WriteLine(string.Format(ResourceMessages.LocalizedText.ErrorTraceText(), DateTime.Now.ToString(), error.ToString()));
+					Trace.WriteLine(string.Format(ResourceMessages.LocalizedText.ErrorTraceText(), DateTime.Now.ToString(), closeError.ToString()));
 				}
 				// Every hold taken above is released, so the mutex is not left abandoned when this
 				// thread ends.
@@ -162,7 +157,7 @@ namespace UpdateLauncher
 			} ProgressIndicator.Value = value;
 		} protected virtual void SetStatusText (string text) {
 			if (this.InvokeRequired) {
-				ShowErrorHandler handler = new ShowErrorHandler(SetStatusText);
+				TextHandler handler = new TextHandler(SetStatusText);
 				Invoke(handler, new object[]{
 						       text});
 				return;

@@ -40,8 +40,7 @@ namespace Updating
 					
 					UpdateContracts.IXmlUpdater component = PriteTra.Update.Client.Configuration.GetAction (compType);
 					if (component == null) {
-						string message = ResourceMessages.LocalizedText.PatchNotFoundText ();
-						throw new UpdateErrors.UpdateException (message, new string [] {compType, element.GetAttribute (Protect_System.StringTable.Get (16))});
+						throw new UpdateErrors.UpdateException (ResourceMessages.LocalizedText.PatchNotFoundText (), compType, element.GetAttribute (Protect_System.StringTable.Get (16)));
 					}
 					
 					component.UpdateNode (PriteTra.Update.Client.Configuration.GetUpdateFolder (), PriteTra.Update.Client.Configuration.GetCacheFolder (), element);
@@ -122,8 +121,8 @@ namespace Updating
 			if (manifest == null) return false;
 			sizeHandler (manifest.UpdateSize);
 			
-			string uploadFilePath = Path.Combine (PriteTra.Update.Client.Configuration.GetCacheFolder (), Protect_System.StringTable.Get (38));
-			using (FileStream fs = new FileStream (uploadFilePath, FileMode.Create)) new XmlSerializer (typeof (StatusModels.UpdateStatus )).Serialize (fs, manifest);
+			string updateFilePath = Path.Combine (PriteTra.Update.Client.Configuration.GetCacheFolder (), Protect_System.StringTable.Get (38));
+			using (FileStream fs = new FileStream (updateFilePath, FileMode.Create)) new XmlSerializer (typeof (StatusModels.UpdateStatus )).Serialize (fs, manifest);
 			
 			string updateDataPath = Path.Combine (PriteTra.Update.Client.Configuration.GetCacheFolder (), Protect_System.StringTable.Get (37));
 			
@@ -161,7 +160,7 @@ namespace Updating
 				writeFS.Close();
 			}
 	
-			File.Delete (uploadFilePath);
+			File.Delete (updateFilePath);
 			File.Delete (updateDataPath);
 			return true;
 		}
